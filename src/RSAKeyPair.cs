@@ -1,0 +1,763 @@
+using System;
+using System.Text;
+using System.Security.Cryptography;
+using System.Runtime.Serialization;
+
+namespace Cyvitix.Installer
+{
+#region class RSAKeyPair
+
+	public class RSAKeyPair : IDisposable, ISerializable
+	{
+		internal static RSAParameters CloneRSAParams(RSAParameters p)
+		{
+			RSAParameters theclone = new RSAParameters();
+			int len = 0;
+
+			if (p.D != null)
+			{
+				len = p.D.Length;
+				theclone.D = new byte[len];
+				Buffer.BlockCopy(p.D, 0, theclone.D, 0, len);
+			}
+			if (p.DP != null)
+			{
+				len = p.DP.Length;
+				theclone.DP = new byte[len];
+				Buffer.BlockCopy(p.DP, 0, theclone.DP, 0, len);
+			}
+			if (p.DQ != null)
+			{
+				len = p.DQ.Length;
+				theclone.DQ = new byte[len];
+				Buffer.BlockCopy(p.DQ, 0, theclone.DQ, 0, len);
+			}
+			if (p.Exponent != null)
+			{
+				len = p.Exponent.Length;
+				theclone.Exponent = new byte[len];
+				Buffer.BlockCopy(p.Exponent, 0, theclone.Exponent, 0, len);
+			}
+			if (p.InverseQ != null)
+			{
+				len = p.InverseQ.Length;
+				theclone.InverseQ = new byte[len];
+				Buffer.BlockCopy(p.InverseQ, 0, theclone.InverseQ, 0, len);
+			}
+			if (p.Modulus != null)
+			{
+				len = p.Modulus.Length;
+				theclone.Modulus = new byte[len];
+				Buffer.BlockCopy(p.Modulus, 0, theclone.Modulus, 0, len);
+			}
+			if (p.P != null)
+			{
+				len = p.P.Length;
+				theclone.P = new byte[len];
+				Buffer.BlockCopy(p.P, 0, theclone.P, 0, len);
+			}
+			if (p.Q != null)
+			{
+				len = p.Q.Length;
+				theclone.Q = new byte[len];
+				Buffer.BlockCopy(p.Q, 0, theclone.Q, 0, len);
+			}
+			return theclone;
+		}
+
+		public static int KeySize
+		{
+			get {return 1024;}
+		}
+
+		[NonSerialized]
+		private RSACryptoServiceProvider m_RSA = null;
+
+		[NonSerialized]
+		private byte[] m_TmpBuf = new byte[128];
+
+		private const uint i_AssemblyID = 100;
+		private const ushort i_TypeID = 2;
+		private const byte i_MajorVer = 1;
+		private const byte i_MinorVer = 0;
+
+		public RSAKeyPair()
+		{
+            m_RSA = new RSACryptoServiceProvider(RSAKeyPair.KeySize);
+            m_RSA.PersistKeyInCsp = false;
+		}
+
+		public RSAKeyPair(string keyContainerName)
+		{
+			CspParameters cspp = new CspParameters();
+			cspp.Flags = CspProviderFlags.UseMachineKeyStore;
+			cspp.KeyContainerName = keyContainerName;
+
+			m_RSA = new RSACryptoServiceProvider(RSAKeyPair.KeySize, cspp);
+		}
+
+		public RSAKeyPair(RSAParameters keys)
+		{
+			if (keys.Q == null)
+				throw new ASSecurityException("the provided key pair does not contain the private key");
+            m_RSA = new RSACryptoServiceProvider(RSAKeyPair.KeySize);
+            m_RSA.ImportParameters(CloneRSAParams(keys));
+            m_RSA.PersistKeyInCsp = false;
+		}
+
+		public RSAKeyPair(RSAParameters keys, string keyContainerName)
+		{
+			if (keys.Q == null)
+				throw new ASSecurityException("the provided key pair does not contain the private key");
+
+			CspParameters cspp = new CspParameters();
+			cspp.Flags = CspProviderFlags.UseMachineKeyStore;
+			cspp.KeyContainerName = keyContainerName;
+
+			m_RSA = new RSACryptoServiceProvider(RSAKeyPair.KeySize, cspp);
+            m_RSA.ImportParameters(CloneRSAParams(keys));
+            m_RSA.PersistKeyInCsp = true;
+		}
+
+		protected RSAKeyPair(SerializationInfo info, StreamingContext context)
+		{
+			RSAParameters m_RSAParameters = new RSAParameters();
+
+			System.Type t = typeof(System.Array);
+
+			byte[] inkey = (byte[])info.GetValue("A", t);
+		    byte[] tmp = null;
+			int i = 0;
+
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[ (int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.Exponent = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.Exponent = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.Modulus = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.Modulus = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.D = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.D = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.DP = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.DP = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.DQ = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.DQ = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.InverseQ = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.InverseQ = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.P = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.P = null;
+			}
+			if (inkey[i] > 0)
+			{
+				tmp = new byte[(int)inkey[i++]];
+				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
+				m_RSAParameters.Q = tmp;
+				i += tmp.Length;
+			}
+			else
+			{
+				i++;
+				m_RSAParameters.Q = null;
+			}
+
+			m_RSA = new RSACryptoServiceProvider();
+			m_RSA.ImportParameters(m_RSAParameters);
+		}
+
+		public void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			if (m_RSA == null)
+				throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+
+			RSAParameters m_RSAParameters = m_RSA.ExportParameters(true);
+
+			int size = 8;
+			size += (m_RSAParameters.Exponent == null ? 0 : m_RSAParameters.Exponent.Length);
+			size += (m_RSAParameters.Modulus == null ? 0 : m_RSAParameters.Modulus.Length);
+			size += (m_RSAParameters.D == null ? 0 : m_RSAParameters.D.Length);
+			size += (m_RSAParameters.DP == null ? 0 : m_RSAParameters.DP.Length);
+			size += (m_RSAParameters.DQ == null ? 0 : m_RSAParameters.DQ.Length);
+			size += (m_RSAParameters.InverseQ == null ? 0 : m_RSAParameters.InverseQ.Length);
+			size += (m_RSAParameters.P == null ? 0 : m_RSAParameters.P.Length);
+			size += (m_RSAParameters.Q == null ? 0 : m_RSAParameters.Q.Length);
+
+			int i = 0;
+			byte[] outkey = new byte[size];
+
+			if (m_RSAParameters.Exponent != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.Exponent.Length;
+                Buffer.BlockCopy(m_RSAParameters.Exponent, 0, outkey, i, m_RSAParameters.Exponent.Length);
+				i += m_RSAParameters.Exponent.Length;
+			}
+			else outkey[i++] = 0;	
+
+			if (m_RSAParameters.Modulus != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.Modulus.Length;
+                Buffer.BlockCopy(m_RSAParameters.Modulus, 0, outkey, i, m_RSAParameters.Modulus.Length);
+				i += m_RSAParameters.Modulus.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.D != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.D.Length;
+                Buffer.BlockCopy(m_RSAParameters.D, 0, outkey, i, m_RSAParameters.D.Length);
+				i += m_RSAParameters.D.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.DP != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.DP.Length;
+                Buffer.BlockCopy(m_RSAParameters.DP, 0, outkey, i, m_RSAParameters.DP.Length);
+				i += m_RSAParameters.DP.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.DQ != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.DQ.Length;
+                Buffer.BlockCopy(m_RSAParameters.DQ, 0, outkey, i, m_RSAParameters.DQ.Length);
+				i += m_RSAParameters.DQ.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.InverseQ != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.InverseQ.Length;
+                Buffer.BlockCopy(m_RSAParameters.InverseQ, 0, outkey, i, m_RSAParameters.InverseQ.Length);
+				i += m_RSAParameters.InverseQ.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.P != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.P.Length;
+                Buffer.BlockCopy(m_RSAParameters.P, 0, outkey, i, m_RSAParameters.P.Length);
+				i += m_RSAParameters.P.Length;
+			}
+			else outkey[i++] = 0;
+
+			if (m_RSAParameters.Q != null)
+			{
+				outkey[i++] = (byte)m_RSAParameters.Q.Length;
+                Buffer.BlockCopy(m_RSAParameters.Q, 0, outkey, i, m_RSAParameters.Q.Length);
+				i += m_RSAParameters.Q.Length;
+			}
+			else outkey[i++] = 0;
+
+			info.AddValue("A",outkey);
+		}
+
+		public byte[] Decrypt(byte[] data, int startpos, int len)
+		{
+			if (m_RSA == null)
+				throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+			if ((startpos < 0) || (len <= 0) || (startpos+len > data.Length))
+				throw new ArgumentOutOfRangeException("startpos and len do not specify a valid range in the input data buffer");
+			if ((len % 128) != 0)
+				throw new ASSecurityException("The length of data to decrypt is not a multiple of the Assymetric block size!");
+
+            int blocks = (len / 128) - 1;
+
+            // the lastblock may be a partial block
+            int epos = startpos + (128 * blocks);
+            byte[] lastblock = null;
+
+			byte[] ret = null;
+			int iRetPos = 0;
+
+			lock(this) {
+
+                // decrypt the final block first
+                Buffer.BlockCopy(data, epos, m_TmpBuf, 0, 128);
+                lastblock = m_RSA.Decrypt(m_TmpBuf, false);
+
+				int unblocksize = blocks * 117 + (lastblock == null ? 0 : lastblock.Length);
+				ret = new byte[unblocksize];
+
+				// skip the last block, which may not of the right size
+				len -= 128;
+
+                // decrypt all the normal blocks
+                while (len >= 128)
+                {
+                    Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, 128);
+                    startpos += 128;
+                    len -= 128;
+                    byte[] decr = m_RSA.Decrypt(m_TmpBuf, false);
+
+                    if (decr.Length != 117)
+                        throw new ASSecurityException("Bug check failed - decrypted block size different from that expected");
+
+                    Buffer.BlockCopy(decr, 0, ret, iRetPos, 117);
+                    iRetPos += 117;
+                }       
+			}
+            if (lastblock != null)
+                Buffer.BlockCopy(lastblock, 0, ret, iRetPos, lastblock.Length);
+
+			return ret;
+		}			
+
+		public byte[] Sign(byte[] data)
+		{
+			if (m_RSA == null)
+				throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+			return m_RSA.SignData(data, "MD5");
+		}
+
+         public byte[] Sign(byte[] data, int startpos, int len)
+        {
+            if (m_RSA == null)
+                throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+            return m_RSA.SignData(data, startpos,len, "MD5");
+        }
+
+        public RSAPubkey PublicKey
+        {
+            get
+            {
+                if (m_RSA == null)
+                    throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+                return new RSAPubkey(m_RSA.ExportParameters(false));
+            }
+        }
+
+		public RSAParameters PublicKeyParameters
+		{
+			get
+			{
+				if (m_RSA == null)
+                    throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+				return m_RSA.ExportParameters(false);
+			}
+		}
+
+        public RSAParameters PrivateKeyParameters
+		{
+			get
+			{
+				if (m_RSA == null)
+                    throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
+				return m_RSA.ExportParameters(true);
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(false);
+		}
+
+		public void Dispose(bool bDeleteInCsp)
+		{
+			if (m_RSA != null)
+			{
+				if (bDeleteInCsp)
+					m_RSA.PersistKeyInCsp = false;
+                m_RSA.Clear();
+                m_RSA = null;
+			}
+		}
+
+		public override bool Equals(object obj)
+		{
+            if (m_RSA == null)
+                return false;
+
+            // compare the public key modulus of this instance with that of an RSAKeyPair, an RSAPubkey or plain RSAParameters
+            byte[] thismod = m_RSA.ExportParameters(false).Modulus;
+
+            byte[] otherkey = null;
+            if (obj is RSAKeyPair)
+                otherkey = ((RSAKeyPair)obj).PublicKeyParameters.Modulus;
+            else if (obj is RSAPubkey)
+                otherkey = ((RSAPubkey)obj).Key.Modulus;
+            else if (obj is RSAParameters)
+                otherkey = ((RSAParameters)obj).Modulus;
+
+            if (thismod != null && otherkey != null)
+            {
+                // if they are the same then the length should be the same
+                int len = thismod.Length;
+                if (len == otherkey.Length)
+                {
+                    // check for a one byte mismatch
+                    for (int i=0; i< len; i++)
+                        if (thismod[i] != otherkey[i])
+                            return false;
+
+                    return true;
+                }
+            }
+            return false;
+		}
+
+		public override int GetHashCode()
+		{
+            if (m_RSA == null)
+                return 0;
+
+            byte[] d = m_RSA.ExportParameters(true).Modulus;
+            if (d == null)
+                return 0;
+
+			int size = d.Length;
+			if (size % 4 != 0)
+				size -= ( size % 4);
+
+			int result = 0;
+            for (int i=0; i < size ; i+=4)
+            {
+                result ^= BitConverter.ToInt32(d, i);
+            }
+			return result;
+		}
+	
+
+private int Pack(ref byte[] buf, int pos)
+{
+	RSAParameters k = PrivateKeyParameters;
+	byte[] asig = Encoding.ASCII.GetBytes("ASER");
+			
+	int cnt = 16;
+	cnt += 4*8;
+	cnt += (k.D == null ? 0 : k.D.Length);
+	cnt += (k.DP == null ? 0 : k.DP.Length);
+	cnt += (k.DQ == null ? 0 : k.DQ.Length);
+	cnt += (k.Exponent == null ? 0 : k.Exponent.Length);
+	cnt += (k.InverseQ == null ? 0 : k.InverseQ.Length);
+	cnt += (k.Modulus == null ? 0 : k.Modulus.Length);
+	cnt += (k.P == null ? 0 : k.P.Length);
+	cnt += (k.Q == null ? 0 : k.Q.Length);
+	
+	if (buf == null)
+		buf = new byte[cnt];
+	else if (buf.Length < cnt)
+		throw new System.ApplicationException("Insufficient space in provided buffer to pack");
+
+	Buffer.BlockCopy(BitConverter.GetBytes(cnt), 0, buf, 0, 4);
+	Buffer.BlockCopy(asig, 0, buf, 4, 4);
+	Buffer.BlockCopy(BitConverter.GetBytes(i_AssemblyID), 0, buf, 8, 4);
+	Buffer.BlockCopy(BitConverter.GetBytes(i_TypeID), 0, buf, 12, 2);
+	buf[14] = i_MajorVer;
+	buf[15] = i_MinorVer;
+		
+	int cp = 16;
+	int len = 0;
+
+	byte[] zerolen = new byte[4]{0,0,0,0};
+	if (k.D == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.D.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.D, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.DP == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.DP.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.DP, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.DQ == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.DQ.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.DQ, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.Exponent == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.Exponent.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.Exponent, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.InverseQ == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.InverseQ.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.InverseQ, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.Modulus == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.Modulus.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.Modulus, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.P == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.P.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.P, 0, buf, cp, len);
+		cp += len;
+	}
+
+	if (k.Q == null)
+	{
+		Buffer.BlockCopy(zerolen,0, buf, cp, 4);
+		cp += 4;
+	}
+	else
+	{
+		len = k.Q.Length;
+		Buffer.BlockCopy(BitConverter.GetBytes(len), 0, buf, cp, 4);
+		cp += 4;
+		Buffer.BlockCopy(k.Q, 0, buf, cp, len);
+		cp += len;
+	}
+
+	return cnt;
+}
+
+public int Pack(byte[] buf, int pos)
+{
+	return Pack(ref buf, pos);
+}
+
+public byte[] Pack()
+{
+	byte[] b = null;
+	Pack(ref b, 0);
+	return b;
+}
+
+public static RSAKeyPair Unpack(byte[] ba)
+{
+	return new RSAKeyPair(ba, 0);
+}
+
+public RSAKeyPair(byte[] serdata, int pos)
+{
+	int startpos = pos;
+
+	if (serdata.Length - pos < 16)
+		throw new System.ApplicationException("Corrupt packed data");
+	int cnt = BitConverter.ToInt32(serdata, pos);
+	pos += 4;
+	string asig = System.Text.Encoding.ASCII.GetString(serdata, pos, 4);
+	pos += 4;
+	uint aid = BitConverter.ToUInt32(serdata, pos);
+	pos += 4;
+	ushort tid = BitConverter.ToUInt16(serdata, pos);
+	pos += 2;
+	byte majv = serdata[pos++];
+	byte minv = serdata[pos++];
+	if ((aid != i_AssemblyID) || (tid != i_TypeID))  
+				throw new System.ApplicationException("Packaged type is wrong");
+	if (majv != i_MajorVer)  
+				throw new System.ApplicationException("Incompatible package version");
+
+	RSAParameters k = new RSAParameters();
+	int newpos = pos;
+	if (serdata.Length >= (startpos + cnt))
+	{
+		int len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.D = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.D, 0, len);
+			newpos += len;
+		}
+		else k.D = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.DP = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.DP, 0, len);
+			newpos += len;
+		}
+		else k.DP = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.DQ = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.DQ, 0, len);
+			newpos += len;
+		}
+		else k.DQ = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.Exponent = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.Exponent, 0, len);
+			newpos += len;
+		}
+		else k.Exponent = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.InverseQ = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.InverseQ, 0, len);
+			newpos += len;
+		}
+		else k.InverseQ = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.Modulus = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.Modulus, 0, len);
+			newpos += len;
+		}
+		else k.Modulus = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.P = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.P, 0, len);
+			newpos += len;
+		}
+		else k.P = null;
+
+		len = BitConverter.ToInt32(serdata, newpos);
+		newpos += 4;
+		if (len > 0)
+		{
+			k.Q = new byte[len];
+			Buffer.BlockCopy(serdata, newpos, k.Q, 0, len);
+			newpos += len;
+		}
+		else k.Q = null;
+
+        m_RSA = new RSACryptoServiceProvider(RSAKeyPair.KeySize);
+        m_RSA.ImportParameters(k);
+        m_RSA.PersistKeyInCsp = false;
+	}
+	else throw new System.ApplicationException("Out of data while unpacking");
+}
+#endregion // class RSAKeyPair 
+	}
+}
