@@ -501,17 +501,17 @@ private int Pack(ref byte[] buf, int pos)
 	
 	if (buf == null)
 		buf = new byte[cnt];
-	else if (buf.Length < cnt)
+	else if (buf.Length < cnt + pos)
 		throw new System.ApplicationException("Insufficient space in provided buffer to pack");
 
-	Buffer.BlockCopy(BitConverter.GetBytes(cnt), 0, buf, 0, 4);
-	Buffer.BlockCopy(asig, 0, buf, 4, 4);
-	Buffer.BlockCopy(BitConverter.GetBytes(i_AssemblyID), 0, buf, 8, 4);
-	Buffer.BlockCopy(BitConverter.GetBytes(i_TypeID), 0, buf, 12, 2);
-	buf[14] = i_MajorVer;
-	buf[15] = i_MinorVer;
+	Buffer.BlockCopy(BitConverter.GetBytes(cnt), 0, buf, pos, 4);
+	Buffer.BlockCopy(asig, 0, buf, pos + 4, 4);
+	Buffer.BlockCopy(BitConverter.GetBytes(i_AssemblyID), 0, buf, pos + 8, 4);
+	Buffer.BlockCopy(BitConverter.GetBytes(i_TypeID), 0, buf, pos + 12, 2);
+	buf[pos + 14] = i_MajorVer;
+	buf[pos + 15] = i_MinorVer;
 		
-	int cp = 16;
+	int cp = pos + 16;
 	int len = 0;
 
 	byte[] zerolen = new byte[4]{0,0,0,0};

@@ -325,15 +325,15 @@ namespace Cyvitix.Installer
                 throw new ApplicationException(
                         "Insufficient space in provided buffer to pack");
             Buffer.BlockCopy(BitConverter.GetBytes(iRequired),
-                0, buf, 0, 4);
-            Buffer.BlockCopy(header, 0, buf, 4, 4);
+                0, buf, pos, 4);
+            Buffer.BlockCopy(header, 0, buf, pos + 4, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(i_AssemblyID),
-                0, buf, 8, 4);
+                0, buf, pos + 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(i_TypeID),
-                0, buf, 12, 2);
-            buf[14] = i_MajorVer;
-            buf[15] = i_MinorVer;
-            int myLoc = 16;
+                0, buf, pos + 12, 2);
+            buf[pos + 14] = i_MajorVer;
+            buf[pos + 15] = i_MinorVer;
+            int myLoc = pos + 16;
             int size = 0;
             byte[] empty = new byte[4];
             if (exponent == null)
