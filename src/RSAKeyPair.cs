@@ -7,6 +7,7 @@ namespace Cyvitix.Installer
 {
 #region class RSAKeyPair
 
+	[Serializable()]
 	public class RSAKeyPair : IDisposable, ISerializable
 	{
 		internal static RSAParameters CloneRSAParams(RSAParameters p)

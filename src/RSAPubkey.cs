@@ -18,6 +18,7 @@ namespace Cyvitix.Installer
         }
     }
 
+    [Serializable()]
     public class RSAPubkey : IDisposable, ISerializable
     {
         #region Object World
