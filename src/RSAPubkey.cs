@@ -45,6 +45,7 @@ namespace Cyvitix.Installer
             m_RSA = new RSACryptoServiceProvider();
             m_RSA.FromXmlString(xmlKeyString);
             m_Pubkey = m_RSA.ExportParameters(false);
+            m_TmpBuf = new byte[Defs.ASYMMETRIC_UNENC_BLOCK_SIZE];
         }
 
         protected RSAPubkey(SerializationInfo info,
@@ -315,9 +316,9 @@ namespace Cyvitix.Installer
             byte[] modulus = m_Pubkey.Modulus;
             int iRequired = 16;       // 4 for total length + 12 for header
             iRequired += 4;
-            iRequired += exponent.Length;
+            iRequired += (exponent == null ? 0 : exponent.Length);
             iRequired += 4;
-            iRequired += modulus.Length;
+            iRequired += (modulus == null ? 0 : modulus.Length);
             if (buf == null)
             {
                 buf = new byte[iRequired];

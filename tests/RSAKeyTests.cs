@@ -148,6 +148,7 @@ public class RSAKeyTests
         RSAPubkey pub = new RSAPubkey(rsa.ToXmlString(false));
         Assert.True(pub.Equals(rsa.ExportParameters(false)));
         Assert.True(pub.ValidateSignature(s_Data, rsa.SignData(s_Data, "MD5")));
+        Assert.True(RoundTrips(pub, new RSAKeyPair(rsa.ExportParameters(true))));
     }
 
     [Fact]
