@@ -68,14 +68,14 @@ namespace Cyvitix.Installer
 
 		public static int KeySize
 		{
-			get {return 1024;}
+			get {return Defs.ASYMMETRIC_KEY_SIZE;}
 		}
 
 		[NonSerialized]
 		private RSACryptoServiceProvider m_RSA = null;
 
 		[NonSerialized]
-		private byte[] m_TmpBuf = new byte[128];
+		private byte[] m_TmpBuf = new byte[Defs.ASYMMETRIC_BLOCK_SIZE];
 
 		private const uint i_AssemblyID = 100;
 		private const ushort i_TypeID = 2;
@@ -324,13 +324,13 @@ namespace Cyvitix.Installer
 				throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
 			if ((startpos < 0) || (len <= 0) || (startpos+len > data.Length))
 				throw new ArgumentOutOfRangeException("startpos and len do not specify a valid range in the input data buffer");
-			if ((len % 128) != 0)
+			if ((len % Defs.ASYMMETRIC_BLOCK_SIZE) != 0)
 				throw new ASSecurityException("The length of data to decrypt is not a multiple of the Assymetric block size!");
 
-            int blocks = (len / 128) - 1;
+            int blocks = (len / Defs.ASYMMETRIC_BLOCK_SIZE) - 1;
 
             // the lastblock may be a partial block
-            int epos = startpos + (128 * blocks);
+            int epos = startpos + (Defs.ASYMMETRIC_BLOCK_SIZE * blocks);
             byte[] lastblock = null;
 
 			byte[] ret = null;
@@ -339,28 +339,28 @@ namespace Cyvitix.Installer
 			lock(this) {
 
                 // decrypt the final block first
-                Buffer.BlockCopy(data, epos, m_TmpBuf, 0, 128);
+                Buffer.BlockCopy(data, epos, m_TmpBuf, 0, Defs.ASYMMETRIC_BLOCK_SIZE);
                 lastblock = m_RSA.Decrypt(m_TmpBuf, false);
 
-				int unblocksize = blocks * 117 + (lastblock == null ? 0 : lastblock.Length);
+				int unblocksize = blocks * Defs.ASYMMETRIC_UNENC_BLOCK_SIZE + (lastblock == null ? 0 : lastblock.Length);
 				ret = new byte[unblocksize];
 
 				// skip the last block, which may not of the right size
-				len -= 128;
+				len -= Defs.ASYMMETRIC_BLOCK_SIZE;
 
                 // decrypt all the normal blocks
-                while (len >= 128)
+                while (len >= Defs.ASYMMETRIC_BLOCK_SIZE)
                 {
-                    Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, 128);
-                    startpos += 128;
-                    len -= 128;
+                    Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, Defs.ASYMMETRIC_BLOCK_SIZE);
+                    startpos += Defs.ASYMMETRIC_BLOCK_SIZE;
+                    len -= Defs.ASYMMETRIC_BLOCK_SIZE;
                     byte[] decr = m_RSA.Decrypt(m_TmpBuf, false);
 
-                    if (decr.Length != 117)
+                    if (decr.Length != Defs.ASYMMETRIC_UNENC_BLOCK_SIZE)
                         throw new ASSecurityException("Bug check failed - decrypted block size different from that expected");
 
-                    Buffer.BlockCopy(decr, 0, ret, iRetPos, 117);
-                    iRetPos += 117;
+                    Buffer.BlockCopy(decr, 0, ret, iRetPos, Defs.ASYMMETRIC_UNENC_BLOCK_SIZE);
+                    iRetPos += Defs.ASYMMETRIC_UNENC_BLOCK_SIZE;
                 }       
 			}
             if (lastblock != null)
