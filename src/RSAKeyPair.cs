@@ -124,15 +124,13 @@ namespace Cyvitix.Installer
 		{
 			RSAParameters m_RSAParameters = new RSAParameters();
 
-			System.Type t = typeof(System.Array);
-
-			byte[] inkey = (byte[])info.GetValue("A", t);
+			byte[] inkey = (byte[])info.GetValue("A", typeof(byte[]));
 		    byte[] tmp = null;
 			int i = 0;
 
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[ (int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.Exponent = tmp;
 				i += tmp.Length;
@@ -144,7 +142,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.Modulus = tmp;
 				i += tmp.Length;
@@ -156,7 +154,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.D = tmp;
 				i += tmp.Length;
@@ -168,7 +166,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.DP = tmp;
 				i += tmp.Length;
@@ -180,7 +178,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.DQ = tmp;
 				i += tmp.Length;
@@ -192,7 +190,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.InverseQ = tmp;
 				i += tmp.Length;
@@ -204,7 +202,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.P = tmp;
 				i += tmp.Length;
@@ -216,7 +214,7 @@ namespace Cyvitix.Installer
 			}
 			if (inkey[i] > 0)
 			{
-				tmp = new byte[(int)inkey[i++]];
+				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
 				m_RSAParameters.Q = tmp;
 				i += tmp.Length;

@@ -51,8 +51,7 @@ namespace Cyvitix.Installer
         protected RSAPubkey(SerializationInfo info,
             StreamingContext context)
         {
-            Type byteArrayType = typeof(Array);
-            byte[] keydata = (byte[])info.GetValue("A", byteArrayType);
+            byte[] keydata = (byte[])info.GetValue("A", typeof(byte[]));
 
             byte[] store = null;
             int pos = 0;
