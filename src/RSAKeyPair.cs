@@ -122,7 +122,7 @@ namespace Cyvitix.Installer
 
 		protected RSAKeyPair(SerializationInfo info, StreamingContext context)
 		{
-			RSAParameters m_RSAParameters = new RSAParameters();
+			RSAParameters keys = new RSAParameters();
 
 			byte[] inkey = (byte[])info.GetValue("A", typeof(byte[]));
 		    byte[] tmp = null;
@@ -132,101 +132,101 @@ namespace Cyvitix.Installer
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.Exponent = tmp;
+				keys.Exponent = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.Exponent = null;
+				keys.Exponent = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.Modulus = tmp;
+				keys.Modulus = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.Modulus = null;
+				keys.Modulus = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.D = tmp;
+				keys.D = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.D = null;
+				keys.D = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.DP = tmp;
+				keys.DP = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.DP = null;
+				keys.DP = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.DQ = tmp;
+				keys.DQ = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.DQ = null;
+				keys.DQ = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.InverseQ = tmp;
+				keys.InverseQ = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.InverseQ = null;
+				keys.InverseQ = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.P = tmp;
+				keys.P = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.P = null;
+				keys.P = null;
 			}
 			if (inkey[i] > 0)
 			{
 				tmp = new byte[inkey[i++]];
 				Buffer.BlockCopy(inkey, i, tmp, 0, tmp.Length);
-				m_RSAParameters.Q = tmp;
+				keys.Q = tmp;
 				i += tmp.Length;
 			}
 			else
 			{
 				i++;
-				m_RSAParameters.Q = null;
+				keys.Q = null;
 			}
 
 			m_RSA = new RSACryptoServiceProvider();
-			m_RSA.ImportParameters(m_RSAParameters);
+			m_RSA.ImportParameters(keys);
 		}
 
 		public void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -234,82 +234,82 @@ namespace Cyvitix.Installer
 			if (m_RSA == null)
 				throw new ASSecurityException("this instance of RSAKeyPair is disposed and cannot be reused");
 
-			RSAParameters m_RSAParameters = m_RSA.ExportParameters(true);
+			RSAParameters keys = m_RSA.ExportParameters(true);
 
 			int size = 8;
-			size += (m_RSAParameters.Exponent == null ? 0 : m_RSAParameters.Exponent.Length);
-			size += (m_RSAParameters.Modulus == null ? 0 : m_RSAParameters.Modulus.Length);
-			size += (m_RSAParameters.D == null ? 0 : m_RSAParameters.D.Length);
-			size += (m_RSAParameters.DP == null ? 0 : m_RSAParameters.DP.Length);
-			size += (m_RSAParameters.DQ == null ? 0 : m_RSAParameters.DQ.Length);
-			size += (m_RSAParameters.InverseQ == null ? 0 : m_RSAParameters.InverseQ.Length);
-			size += (m_RSAParameters.P == null ? 0 : m_RSAParameters.P.Length);
-			size += (m_RSAParameters.Q == null ? 0 : m_RSAParameters.Q.Length);
+			size += (keys.Exponent == null ? 0 : keys.Exponent.Length);
+			size += (keys.Modulus == null ? 0 : keys.Modulus.Length);
+			size += (keys.D == null ? 0 : keys.D.Length);
+			size += (keys.DP == null ? 0 : keys.DP.Length);
+			size += (keys.DQ == null ? 0 : keys.DQ.Length);
+			size += (keys.InverseQ == null ? 0 : keys.InverseQ.Length);
+			size += (keys.P == null ? 0 : keys.P.Length);
+			size += (keys.Q == null ? 0 : keys.Q.Length);
 
 			int i = 0;
 			byte[] outkey = new byte[size];
 
-			if (m_RSAParameters.Exponent != null)
+			if (keys.Exponent != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.Exponent.Length;
-                Buffer.BlockCopy(m_RSAParameters.Exponent, 0, outkey, i, m_RSAParameters.Exponent.Length);
-				i += m_RSAParameters.Exponent.Length;
+				outkey[i++] = (byte)keys.Exponent.Length;
+                Buffer.BlockCopy(keys.Exponent, 0, outkey, i, keys.Exponent.Length);
+				i += keys.Exponent.Length;
 			}
 			else outkey[i++] = 0;	
 
-			if (m_RSAParameters.Modulus != null)
+			if (keys.Modulus != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.Modulus.Length;
-                Buffer.BlockCopy(m_RSAParameters.Modulus, 0, outkey, i, m_RSAParameters.Modulus.Length);
-				i += m_RSAParameters.Modulus.Length;
+				outkey[i++] = (byte)keys.Modulus.Length;
+                Buffer.BlockCopy(keys.Modulus, 0, outkey, i, keys.Modulus.Length);
+				i += keys.Modulus.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.D != null)
+			if (keys.D != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.D.Length;
-                Buffer.BlockCopy(m_RSAParameters.D, 0, outkey, i, m_RSAParameters.D.Length);
-				i += m_RSAParameters.D.Length;
+				outkey[i++] = (byte)keys.D.Length;
+                Buffer.BlockCopy(keys.D, 0, outkey, i, keys.D.Length);
+				i += keys.D.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.DP != null)
+			if (keys.DP != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.DP.Length;
-                Buffer.BlockCopy(m_RSAParameters.DP, 0, outkey, i, m_RSAParameters.DP.Length);
-				i += m_RSAParameters.DP.Length;
+				outkey[i++] = (byte)keys.DP.Length;
+                Buffer.BlockCopy(keys.DP, 0, outkey, i, keys.DP.Length);
+				i += keys.DP.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.DQ != null)
+			if (keys.DQ != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.DQ.Length;
-                Buffer.BlockCopy(m_RSAParameters.DQ, 0, outkey, i, m_RSAParameters.DQ.Length);
-				i += m_RSAParameters.DQ.Length;
+				outkey[i++] = (byte)keys.DQ.Length;
+                Buffer.BlockCopy(keys.DQ, 0, outkey, i, keys.DQ.Length);
+				i += keys.DQ.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.InverseQ != null)
+			if (keys.InverseQ != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.InverseQ.Length;
-                Buffer.BlockCopy(m_RSAParameters.InverseQ, 0, outkey, i, m_RSAParameters.InverseQ.Length);
-				i += m_RSAParameters.InverseQ.Length;
+				outkey[i++] = (byte)keys.InverseQ.Length;
+                Buffer.BlockCopy(keys.InverseQ, 0, outkey, i, keys.InverseQ.Length);
+				i += keys.InverseQ.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.P != null)
+			if (keys.P != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.P.Length;
-                Buffer.BlockCopy(m_RSAParameters.P, 0, outkey, i, m_RSAParameters.P.Length);
-				i += m_RSAParameters.P.Length;
+				outkey[i++] = (byte)keys.P.Length;
+                Buffer.BlockCopy(keys.P, 0, outkey, i, keys.P.Length);
+				i += keys.P.Length;
 			}
 			else outkey[i++] = 0;
 
-			if (m_RSAParameters.Q != null)
+			if (keys.Q != null)
 			{
-				outkey[i++] = (byte)m_RSAParameters.Q.Length;
-                Buffer.BlockCopy(m_RSAParameters.Q, 0, outkey, i, m_RSAParameters.Q.Length);
-				i += m_RSAParameters.Q.Length;
+				outkey[i++] = (byte)keys.Q.Length;
+                Buffer.BlockCopy(keys.Q, 0, outkey, i, keys.Q.Length);
+				i += keys.Q.Length;
 			}
 			else outkey[i++] = 0;
 
@@ -465,18 +465,18 @@ namespace Cyvitix.Installer
             if (m_RSA == null)
                 return 0;
 
-            byte[] d = m_RSA.ExportParameters(true).Modulus;
-            if (d == null)
+            byte[] mod = m_RSA.ExportParameters(true).Modulus;
+            if (mod == null)
                 return 0;
 
-			int size = d.Length;
+			int size = mod.Length;
 			if (size % 4 != 0)
 				size -= ( size % 4);
 
 			int result = 0;
             for (int i=0; i < size ; i+=4)
             {
-                result ^= BitConverter.ToInt32(d, i);
+                result ^= BitConverter.ToInt32(mod, i);
             }
 			return result;
 		}

@@ -287,9 +287,9 @@ namespace Cyvitix.Installer
         /// </summary>
         public byte[] GetBytes()
         {
-            byte[] empty = null;
-            Pack(ref empty, 0);
-            return empty;
+            byte[] buf = null;
+            Pack(ref buf, 0);
+            return buf;
         }
 
         public int Pack(byte[] buf, int pos)
@@ -299,9 +299,9 @@ namespace Cyvitix.Installer
 
         public byte[] Pack()
         {
-            byte[] empty = null;
-            Pack(ref empty, 0);
-            return empty;
+            byte[] buf = null;
+            Pack(ref buf, 0);
+            return buf;
         }
 
         #endregion
@@ -379,7 +379,7 @@ namespace Cyvitix.Installer
         public RSAPubkey(byte[] serdata, int pos)
         {
             // The header takes 16 bytes
-            int iRef = pos;
+            int startpos = pos;
             if ((serdata.Length - pos) < 16)
             {
                 throw new ApplicationException("Corrupt packed data");
@@ -387,14 +387,14 @@ namespace Cyvitix.Installer
             int serlen = BitConverter.ToInt32(serdata, pos); pos += 4;
             string header = Encoding.ASCII.GetString(serdata, pos, 4);
             pos += 4;
-            uint uiVer = BitConverter.ToUInt32(serdata, pos); pos += 4;
-            ushort usVer = BitConverter.ToUInt16(serdata, pos); pos += 2;
+            uint assemblyID = BitConverter.ToUInt32(serdata, pos); pos += 4;
+            ushort typeID = BitConverter.ToUInt16(serdata, pos); pos += 2;
             byte major = serdata[pos++]; byte minor = serdata[pos++];
-            if ((uiVer != i_AssemblyID) || (usVer != i_TypeID))
+            if ((assemblyID != i_AssemblyID) || (typeID != i_TypeID))
                 throw new ApplicationException("Packaged type is wrong");
             if (major != i_MajorVer)
                 throw new ApplicationException("Incompatible package version");
-            if ((iRef + serlen) > serdata.Length)
+            if ((startpos + serlen) > serdata.Length)
                 throw new ApplicationException(
                     "Out of data while unpacking");
 
