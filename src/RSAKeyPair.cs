@@ -757,6 +757,6 @@ public RSAKeyPair(byte[] serdata, int pos)
 	}
 	else throw new System.ApplicationException("Out of data while unpacking");
 }
-#endregion // class RSAKeyPair 
 	}
+#endregion // class RSAKeyPair 
 }
